@@ -13,7 +13,7 @@ namespace API.Models
         /// Every method reads through this single connection, either directly or by copying its
         /// connection string.
         /// </summary>
-        SqlConnection con = new SqlConnection("data source=203.0.113.10;initial catalog=schooldb;user id=<db-user>;password=<db-password>");
+        SqlConnection con = new SqlConnection(System.Configuration.ConfigurationManager.ConnectionStrings["schooldb"].ConnectionString);
 
 
         /// <summary>
@@ -406,9 +406,9 @@ ORDER BY
         public List<dasboard> get_att_staff_day_graphwise(int branchId, int sessionid)
         {
 
-            // This method builds its own connection from a literal string rather than from the
-            // shared field.
-            string qry = "data source = 203.0.113.10; initial catalog = schooldb; user id = <db-user>; password = <db-password>";
+            // This method builds its own connection from the schooldb connection string in
+            // Web.config rather than from the shared field.
+            string qry = System.Configuration.ConfigurationManager.ConnectionStrings["schooldb"].ConnectionString;
 
 
             List<dasboard> dash = new List<dasboard>();
