@@ -219,9 +219,15 @@ class Session(NetworkStream stream, TSql database)
                 if (row[i] == null)
                     w.Write(kinds[i] == 1 || kinds[i] == 2 ? new byte[] { 0 } : new byte[] { 0xFF, 0xFF });
                 else if (kinds[i] == 1)
-                    w.Write(new byte[] { 8 }.Concat(BitConverter.GetBytes(Convert.ToInt64(row[i]))).ToArray());
+                {
+                    w.Write((byte)8);
+                    w.Write(Convert.ToInt64(row[i]));
+                }
                 else if (kinds[i] == 2)
-                    w.Write(new byte[] { 8 }.Concat(BitConverter.GetBytes(Convert.ToDouble(row[i]))).ToArray());
+                {
+                    w.Write((byte)8);
+                    w.Write(Convert.ToDouble(row[i]));
+                }
                 else
                 {
                     byte[] text = Encoding.Unicode.GetBytes(Convert.ToString(row[i], System.Globalization.CultureInfo.InvariantCulture));
