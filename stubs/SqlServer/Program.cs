@@ -141,7 +141,7 @@ class Session(NetworkStream stream, TSql database)
             case 0x26: // INTN
                 length = m[p + 1];
                 p += 2 + length;
-                return length == 0 ? null : length == 8 ? BitConverter.ToInt64(m, p - 8) : BitConverter.ToInt32(m, p - 4);
+                return length == 0 ? null : BitConverter.ToInt32(m, p - 4);
             case 0xE7: // NVARCHAR
                 length = BitConverter.ToUInt16(m, p + 7);
                 p += 9;
