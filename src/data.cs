@@ -10,8 +10,8 @@ namespace API.Models
     public class data
     {
         /// <summary>
-        /// Every method reads through this single connection, either directly or by copying its
-        /// connection string.
+        /// Holds the connection string. Each method opens its own connection from it, so one data
+        /// serves any number of calls.
         /// </summary>
         SqlConnection con = new SqlConnection(System.Configuration.ConfigurationManager.ConnectionStrings["schooldb"].ConnectionString);
 
@@ -23,7 +23,7 @@ namespace API.Models
         public List<dasboard> Get_Total_Student(int branchId, int sessionid)
         {
             List<dasboard> dashboardList = new List<dasboard>();
-            using (SqlConnection con = this.con)
+            using (SqlConnection con = new SqlConnection(this.con.ConnectionString))
             {
                 // A student with no matching class_structure or ClassMaster row is dropped by the
                 // inner joins and is not counted.
@@ -61,7 +61,7 @@ namespace API.Models
         public List<dasboard> Get_Total_Fees_Monthwise(int branchid, int sessionId)
         {
             List<dasboard> dl = new List<dasboard>();
-            using (SqlConnection con = this.con)
+            using (SqlConnection con = new SqlConnection(this.con.ConnectionString))
             {
                 // FORMAT with 'N2' returns text, not a number. For example, 12345.5 comes back as
                 // "12,345.50" under an English-style culture, so callers receive a display string.
@@ -114,7 +114,7 @@ ORDER BY
         public List<dasboard> Get_Total_Trasnport(int branchid, int sessionId)
         {
             List<dasboard> dl = new List<dasboard>();
-            using (SqlConnection con = this.con)
+            using (SqlConnection con = new SqlConnection(this.con.ConnectionString))
             {
 
                 // Without a GROUP BY, HAVING turns a zero count into no row at all. The returned
@@ -163,7 +163,7 @@ HAVING COUNT(DISTINCT(StudentID)) > 0
         public List<dasboard> Get_Total_Teacher(int branchid)
         {
             List<dasboard> dl = new List<dasboard>();
-            using (SqlConnection con = this.con)
+            using (SqlConnection con = new SqlConnection(this.con.ConnectionString))
             {
                 // As in the transport count, HAVING makes a zero result come back as an empty
                 // list, not as "0".
@@ -318,7 +318,7 @@ ORDER BY
         public List<dasboard> tot_staff_atten_daywise(int branchId)
         {
             List<dasboard> tlist = new List<dasboard>();
-            using (con)
+            using (SqlConnection con = new SqlConnection(this.con.ConnectionString))
             {
                 // ROW_NUMBER partitions by staff id and day, ordered by the combined date and
                 // time, so rn = 1 keeps only the first punch. Someone who punches in, out and in
@@ -376,7 +376,7 @@ ORDER BY
 
 
 ";
-                using (SqlCommand cmd = new SqlCommand(qry, this.con))
+                using (SqlCommand cmd = new SqlCommand(qry, con))
                 {
                     cmd.Parameters.AddWithValue("@branchid", branchId);
 
@@ -558,7 +558,7 @@ ORDER BY
         public List<dasboard> total_fees_deaulter_curmnth(int branchid, int sessionId)
         {
             List<dasboard> dl = new List<dasboard>();
-            using (con)
+            using (SqlConnection con = new SqlConnection(this.con.ConnectionString))
             {
                 // The current month's name comes from the server's language settings. It must
                 // match FeeTermName exactly, or no current term id is found.
@@ -653,7 +653,7 @@ DROP TABLE #storetermid;
         public List<dasboard> defaulter_graphwise(int branchid, int sessionId)
         {
             List<dasboard> dl = new List<dasboard>();
-            using (con)
+            using (SqlConnection con = new SqlConnection(this.con.ConnectionString))
             {
                 // If no term matches today's month name, @feereceiptid is NULL, no receipt joins
                 // and every student shows as unpaid.
@@ -733,7 +733,7 @@ order by ClassID
         public List<dasboard> feescollect_pending_allmonths(int branchid, int sessionId)
         {
             List<dasboard> dl = new List<dasboard>();
-            using (con)
+            using (SqlConnection con = new SqlConnection(this.con.ConnectionString))
             {
                 // total_fee is the number of distinct active students multiplied by the fee
                 // amount. For example, 30 students at 1500 gives 45000, and PendingFees is that
@@ -844,7 +844,7 @@ GROUP BY
         {
             List<dasboard> monthnames = new List<dasboard>();
             List<dasboard> Classnamenames = new List<dasboard>();
-            using (SqlConnection con = this.con)
+            using (SqlConnection con = new SqlConnection(this.con.ConnectionString))
             {
                 // The connection is opened once, so both fills reuse it instead of opening and
                 // closing it each time.
@@ -911,7 +911,7 @@ GROUP BY
         public List<dasboard> feerec_pending_parm(int classid, int branchid, int sessionid)
         {
             List<dasboard> dl = new List<dasboard>();
-            using (SqlConnection con = this.con)
+            using (SqlConnection con = new SqlConnection(this.con.ConnectionString))
             {
                 // The term filter uses <= here, so the current month's term is included. The
                 // defaulter count uses <, which covers earlier terms only.

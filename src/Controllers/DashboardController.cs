@@ -5,8 +5,7 @@ using API.Models;
 namespace API.Controllers
 {
     /// <summary>
-    /// Exposes each public method of data as a GET action of the same name. A data serves one
-    /// call only, because its shared connection is disposed by the first using.
+    /// Exposes each public method of data as a GET action of the same name.
     /// </summary>
     public class DashboardController : ApiController
     {

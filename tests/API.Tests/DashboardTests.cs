@@ -43,6 +43,10 @@ namespace API.Tests
         public void Get_Total_Student_counts_the_active_roll()
         {
             Assert.Equal("5", controller.Get_Total_Student(1, 1).Single().student);
+            // One data serves more than one call.
+            var same = new data();
+            same.Get_Total_Teacher(1);
+            Assert.Equal("5", same.Get_Total_Student(1, 1).Single().student);
         }
 
         [Fact]
