@@ -675,7 +675,7 @@ SET @storevar = (SELECT DATENAME(MONTH, GETDATE()));
 );
 	
 WITH FeeStatus AS (
-    SELECT sm.studentid, 
+    SELECT DISTINCT sm.studentid, 
            sm.studentname, 
            cm.ClassNm,
            cm.ClassID,

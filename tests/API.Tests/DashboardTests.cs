@@ -24,7 +24,7 @@ namespace API.Tests
             "KG " + Term[1] + " 2 1 1200 2400 1200",
             "Nursery " + Term[0] + " 3 2 2000 3000 1000",
             "Nursery " + Term[1] + " 3 1 1000 3000 2000",
-            "Nursery " + Term[2] + " 3 1 1000 3000 2000",
+            "Nursery " + Term[2] + " 3 1 1500 3000 1500",
         }.OrderBy(r => r, StringComparer.Ordinal).ToArray();
 
         readonly DashboardController controller = new DashboardController();

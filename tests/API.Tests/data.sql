@@ -16,5 +16,5 @@ INSERT INTO FeeGeneration_master VALUES
     (1, 10, 1, 1, 1, 1000), (2, 10, 1, 1, 1, 1000), (3, 10, 1, 1, 1, 1000), (4, 20, 1, 1, 1, 1200), (5, 20, 1, 1, 1, 1200),
     (1, 10, 2, 1, 1, 1000), (2, 10, 2, 1, 1, 1000), (3, 10, 2, 1, 1, 1000), (4, 20, 2, 1, 1, 1200), (5, 20, 2, 1, 1, 1200),
     (1, 10, 3, 1, 1, 1000), (2, 10, 3, 1, 1, 1000), (3, 10, 3, 1, 1, 1000), (4, 20, 3, 1, 1, 1200), (5, 20, 3, 1, 1, 1200);
--- Student 2 misses terms 1 and 2, students 3 and 5 miss term 2; only student 1 has paid this month.
-INSERT INTO FeeReceipts VALUES (1, 1, 1, 1000), (3, 1, 1, 1000), (4, 1, 1, 1200), (5, 1, 1, 1200), (1, 1, 2, 1000), (4, 1, 2, 1200), (1, 1, 3, 1000), (1, 1, 4, 500);
+-- Student 2 misses terms 1 and 2, students 3 and 5 miss term 2; only student 1 has paid this month, in two receipts.
+INSERT INTO FeeReceipts VALUES (1, 1, 1, 1000), (3, 1, 1, 1000), (4, 1, 1, 1200), (5, 1, 1, 1200), (1, 1, 2, 1000), (4, 1, 2, 1200), (1, 1, 3, 1000), (1, 1, 3, 500), (1, 1, 4, 500);
