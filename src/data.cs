@@ -301,10 +301,12 @@ ORDER BY
             catch (SqlException sqlEx)
             {
                 Console.WriteLine("SQL Error: " + sqlEx.Message);
+                throw;
             }
             catch (Exception ex)
             {
                 Console.WriteLine("Error: " + ex.Message);
+                throw;
             }
 
             return dalist;

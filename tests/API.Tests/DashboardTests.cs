@@ -155,9 +155,9 @@ namespace API.Tests
         }
 
         [Fact]
-        public void Unreachable_database_empties_attendance_but_fails_the_student_count()
+        public void Unreachable_database_fails_attendance_and_the_student_count()
         {
-            Assert.Empty(Offline().stud_attendance_Daywise(1, 1));
+            Assert.Throws<SqlException>(() => Offline().stud_attendance_Daywise(1, 1));
             Assert.Throws<SqlException>(() => Offline().Get_Total_Student(1, 1));
         }
 
