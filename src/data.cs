@@ -410,11 +410,11 @@ ORDER BY
 
             // This method builds its own connection from the schooldb connection string in
             // Web.config rather than from the shared field.
-            string qry = System.Configuration.ConfigurationManager.ConnectionStrings["schooldb"].ConnectionString;
+            string connectionString = System.Configuration.ConfigurationManager.ConnectionStrings["schooldb"].ConnectionString;
 
 
             List<dasboard> dash = new List<dasboard>();
-            using (SqlConnection con = new SqlConnection(qry))
+            using (SqlConnection con = new SqlConnection(connectionString))
             {
                 // CASE takes the first matching branch. A name containing both "Teacher" and
                 // "Admin" is therefore grouped as Teacher, so keep the keyword order the same in
@@ -845,7 +845,7 @@ GROUP BY
         public dasboard.DashboardData get_classname_Month(int branchid, int sessionId)
         {
             List<dasboard> monthnames = new List<dasboard>();
-            List<dasboard> Classnamenames = new List<dasboard>();
+            List<dasboard> classnames = new List<dasboard>();
             using (SqlConnection con = new SqlConnection(this.con.ConnectionString))
             {
                 // The connection is opened once, so both fills reuse it instead of opening and
@@ -887,7 +887,7 @@ GROUP BY
                     sda2.Fill(dt2);
                     foreach (DataRow dr in dt2.Rows)
                     {
-                        Classnamenames.Add(new dasboard
+                        classnames.Add(new dasboard
                         {
                             Classname = Convert.ToString(dr["ClassNm"]),
                             id = Convert.ToInt32(dr["ClassID"])
@@ -901,7 +901,7 @@ GROUP BY
             return new dasboard.DashboardData
             {
                 FeeTerms = monthnames,
-                Classes = Classnamenames
+                Classes = classnames
             };
         }
 
